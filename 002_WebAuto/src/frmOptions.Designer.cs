@@ -33,6 +33,7 @@ namespace WebAuto
         public frmOptions()
         {
             InitializeComponent();
+            ReadXML();
         }
         private void ReadXML()
         {
