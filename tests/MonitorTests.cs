@@ -58,18 +58,20 @@ namespace WebAuto.Tests
             Process child = Process.Start("sleep", "60");
             string maxLabel = null;
             Thread monitor = StartMonitor(child, "MonitorOnDemand", true);
-            Forms.OnForm(f => f is frmMonitor, f =>
+            Form form = null;
+            Forms.OnForm(f => f is frmMonitor, f => form = f).Join();
+            // Waits off the window's thread, so a timer, were one running, would log a row.
+            Thread.Sleep(2500);
+            form.Invoke((Action)delegate
             {
-                ToolStrip toolStrip = (ToolStrip)f.Controls.Find("toolStrip1", true)[0];
+                ToolStrip toolStrip = (ToolStrip)form.Controls.Find("toolStrip1", true)[0];
                 ToolStripDropDownButton options = (ToolStripDropDownButton)toolStrip.Items["menuOptions"];
-                // No timer runs on demand, so waiting adds no row.
-                Thread.Sleep(2500);
                 options.DropDownItems["handlesCountToolStripMenuItem"].PerformClick();
                 toolStrip.Items["btnPause"].PerformClick();
                 toolStrip.Items["btnCollect"].PerformClick();
-                maxLabel = f.Controls.Find("yMaxLabel", true)[0].Text;
-                f.Close();
-            }).Join();
+                maxLabel = form.Controls.Find("yMaxLabel", true)[0].Text;
+                form.Close();
+            });
             Assert.True(monitor.Join(10000));
             child.Kill();
 
