@@ -21,6 +21,11 @@ namespace mshtml
         IHTMLRect getBoundingClientRect();
     }
 
+    public interface IHTMLTextAreaElement
+    {
+        string value { get; set; }
+    }
+
     public interface IHTMLRect
     {
         int left { get; }

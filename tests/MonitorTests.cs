@@ -53,6 +53,18 @@ namespace WebAuto.Tests
         }
 
         [Fact]
+        public void AMonitorThatCannotStartStillSignalsAndEnds()
+        {
+            Process child = Process.Start("true");
+            child.WaitForExit();
+            WebElement.evtMonitor.Reset();
+            Thread monitor = StartMonitor(child, "MonitorExited", false);
+
+            Assert.True(WebElement.evtMonitor.WaitOne(10000), "RunTest would wait forever");
+            Assert.True(monitor.Join(10000));
+        }
+
+        [Fact]
         public void OnDemandLogsOnlyWhatCollectTakes()
         {
             Process child = Process.Start("sleep", "60");

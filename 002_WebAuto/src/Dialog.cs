@@ -49,7 +49,7 @@ namespace WebAuto
                     }
                 }
 
-                if (winHandle.Equals(IntPtr.Zero))
+                if (winHandle.Equals(IntPtr.Zero) || retMid.x == -1)
                     throw new Exception("Dialog is not found");
                            
 

@@ -24,8 +24,8 @@ namespace WebAuto
         /// </summary>
         public static System.Threading.ManualResetEvent evtWeb = new ManualResetEvent(false);
         /// <summary>
-        /// Set by the monitor thread once it is ready. RunTest blocks on it with no timeout
-        /// whenever monitoring is enabled.
+        /// Set by the monitor thread once it is ready, or once it has failed to start. RunTest resets
+        /// it and blocks on it with no timeout whenever monitoring is enabled.
         /// </summary>
         public static System.Threading.ManualResetEvent evtMonitor = new ManualResetEvent(false);
         private volatile IntPtr winHandle;
@@ -258,17 +258,18 @@ namespace WebAuto
                             parameters.TraceOnDemand = TraceOnDemand;
                             parameters.WindowsMessage = WindowsMessage;
                             threadObj.IsBackground = true;
+                            // evtMonitor is static, so an earlier run may have left it set.
+                            evtMonitor.Reset();
                             threadObj.Start(parameters);
-                            // Blocks until the monitor signals readiness. evtMonitor is static and
-                            // never reset, so later runs do not wait at all.
+                            // Blocks until the monitor signals readiness.
                             evtMonitor.WaitOne();
                             // Scans every thread of this process for the monitor window, whose
-                            // title matches "<pid> <process name>". Every call writes
-                            // MonitorHandle, so what it holds after the loop depends on the last
-                            // call.
+                            // title matches "<pid> <process name>", and stops at the first found.
                             foreach (ProcessThread t in Process.GetCurrentProcess().Threads)
                             {
                                 myFunctions.Get_Monitor(t.Id, m_IEProcess.Id.ToString() + " " + m_IEProcess.ProcessName, out MonitorHandle);
+                                if (!MonitorHandle.Equals(System.IntPtr.Zero))
+                                    break;
                             }
                         }
                     }
@@ -384,11 +385,14 @@ namespace WebAuto
                             parameters.TraceOnDemand = TraceOnDemand;
                             parameters.WindowsMessage = WindowsMessage;
                             threadObj.IsBackground = true;
+                            evtMonitor.Reset();
                             threadObj.Start(parameters);
                             evtMonitor.WaitOne();
                             foreach (ProcessThread t in Process.GetCurrentProcess().Threads)
                             {
                                 myFunctions.Get_Monitor(t.Id, m_IEProcess.Id.ToString() + " " + m_IEProcess.ProcessName, out MonitorHandle);
+                                if (!MonitorHandle.Equals(System.IntPtr.Zero))
+                                    break;
                             }
                         }
                     }
@@ -746,7 +750,9 @@ namespace WebAuto
                 thread.Name = "click thread";
                 // A unique runtime wrapper over the same COM object. The click thread owns it, so
                 // releasing m_currentElement below does not invalidate it.
-                parameters.o = Marshal.GetUniqueObjectForIUnknown(Marshal.GetIUnknownForObject(m_currentElement));
+                IntPtr unknown = Marshal.GetIUnknownForObject(m_currentElement);
+                parameters.o = Marshal.GetUniqueObjectForIUnknown(unknown);
+                Marshal.Release(unknown);
                 parameters.wHandle = winHandle;
                 thread.Start(parameters);
                 GC.Collect();
@@ -760,7 +766,7 @@ namespace WebAuto
                 // finishes. If the cast throws, the event is never set and this call hangs.
                 _tmp.ClickedEvent.WaitOne();
                 logFile.WriteLine(DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss,") + "Document Loaded," +
-                elapsed.Seconds.ToString() + ",seconds," + elapsed.Milliseconds.ToString() + ",(milliseconds),\"" + UrlParameter + "\"");
+                ((int)elapsed.TotalSeconds).ToString() + ",seconds," + elapsed.Milliseconds.ToString() + ",(milliseconds),\"" + UrlParameter + "\"");
 
                 startTime = DateTime.Now;
 
@@ -791,8 +797,7 @@ namespace WebAuto
 
                     ((IHTMLElement2)m_currentElement).focus();
                     ((IHTMLElement)m_currentElement).click();
-                    string str = ((IHTMLElement)m_currentElement).outerHTML;
-                    ((IHTMLElement)m_currentElement).outerHTML = str.Substring(0, str.LastIndexOf("</TEXTAREA>")) + text + "</TEXTAREA>";
+                    ((IHTMLTextAreaElement)m_currentElement).value = text;
                 }
                 else
                 {
@@ -889,7 +894,9 @@ namespace WebAuto
                     ClickParameters parameters = new ClickParameters();
                     thread.IsBackground = true;
                     thread.Name = "click thread";
-                    parameters.o = Marshal.GetUniqueObjectForIUnknown(Marshal.GetIUnknownForObject(m_currentElement));
+                    IntPtr unknown = Marshal.GetIUnknownForObject(m_currentElement);
+                    parameters.o = Marshal.GetUniqueObjectForIUnknown(unknown);
+                    Marshal.Release(unknown);
                     parameters.wHandle = winHandle;
                     thread.Start(parameters);
                     GC.Collect();
@@ -902,7 +909,7 @@ namespace WebAuto
                     // has no bound.
                     _tmp.ClickedEvent.WaitOne();
                     logFile.WriteLine(DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss,") + "Document Loaded," +
-                    elapsed.Seconds.ToString() + ",seconds," + elapsed.Milliseconds.ToString() + ",(milliseconds),\"" + UrlParameter + "\"");
+                    ((int)elapsed.TotalSeconds).ToString() + ",seconds," + elapsed.Milliseconds.ToString() + ",(milliseconds),\"" + UrlParameter + "\"");
                     startTime = DateTime.Now;
             }
             catch (Exception e)
@@ -1105,7 +1112,8 @@ namespace WebAuto
                         // matched, so no element is ever left for a following action.
                         GC.Collect();
                         GC.WaitForPendingFinalizers();
-                        Marshal.FinalReleaseComObject(m_currentElement);
+                        if (m_currentElement != null)
+                            Marshal.FinalReleaseComObject(m_currentElement);
                         m_currentElement = null;
                         return onFindElement;
                    

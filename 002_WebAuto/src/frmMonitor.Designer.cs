@@ -120,6 +120,8 @@ namespace WebAuto
             catch (Exception e)
             {
                 ExceptionSub(e);
+                // RunTest waits for this even when the monitor could not start.
+                WebElement.evtMonitor.Set();
             }
         }
 
@@ -242,12 +244,18 @@ namespace WebAuto
 
         public static void Run(object pid)
         {
-            Application.Run(new frmMonitor(pid));
+            frmMonitor monitor = new frmMonitor(pid);
+            // A monitor that failed to start has closed itself already.
+            if (!monitor.IsDisposed)
+                Application.Run(monitor);
         }
 
         void button1_Click(object sender, EventArgs e)
         {
             Finish();
+            // The log is closed, so the timer must not start again nor Collect write to it.
+            btnPause.Enabled = false;
+            btnCollect.Enabled = false;
         }
 
         void frmMonitor_FormClosing(object sender, FormClosingEventArgs e)
@@ -264,6 +272,8 @@ namespace WebAuto
         {
             values = new Queue<long>();
 
+            if (myPen != null)
+                myPen.Dispose();
             myPen = new Pen(Color.Red);
             panColor = grafik.BackColor;
 
@@ -405,6 +415,13 @@ namespace WebAuto
             if (disposing && components != null)
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                if (plot != null)
+                    plot.Dispose();
+                if (myPen != null)
+                    myPen.Dispose();
             }
             base.Dispose(disposing);
         }
