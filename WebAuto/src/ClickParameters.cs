@@ -7,7 +7,7 @@ namespace WebAuto
     /// </summary>
     public class ClickParameters
     {
-        public Object o;
+        public Object element;
         public IntPtr wHandle;
     }
 }

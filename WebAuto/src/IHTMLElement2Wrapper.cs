@@ -12,7 +12,7 @@ namespace WebAuto
     /// </summary>
     public class IHTMLElement2Wrapper
     {
-        private volatile Object o;
+        private volatile Object element;
         private ManualResetEvent evt;
 
         private object thisLock = new object();
@@ -21,21 +21,21 @@ namespace WebAuto
 
         public IHTMLElement2Wrapper(Object document)
         {
-            o = null;
+            element = null;
             evt = new ManualResetEvent(false);
         }
 
         public IHTMLElement2Wrapper(IntPtr hwnd)
         {
-            o = null;
+            element = null;
             evt = new ManualResetEvent(false);
             
         }
 
-        public IHTMLElement2Wrapper(Object o, IntPtr hwnd)
+        public IHTMLElement2Wrapper(Object element, IntPtr hwnd)
         {
             
-            this.o = o;
+            this.element = element;
             evt = new ManualResetEvent(false);
         }
 
@@ -50,13 +50,13 @@ namespace WebAuto
             {
                  WebElement.evtWeb.WaitOne();
                  ClickParameters parameters = (ClickParameters)o;
-                    this.o = parameters.o;
-                    IHTMLElement wOb = (IHTMLElement)parameters.o;
+                    this.element = parameters.element;
+                    IHTMLElement htmlElement = (IHTMLElement)parameters.element;
                     // Set before the click, so a dialog opened by the click cannot stall the
                     // caller.
                     evt.Set();
                     
-                    wOb.click();
+                    htmlElement.click();
                     
                 
             }
@@ -72,8 +72,8 @@ namespace WebAuto
             {
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
-                // Runs even when the cast failed, and releases whatever this.o holds then.
-                Marshal.FinalReleaseComObject(this.o);
+                // Runs even when the cast failed, and releases whatever this.element holds then.
+                Marshal.FinalReleaseComObject(this.element);
             }
         }
         
@@ -92,25 +92,22 @@ namespace WebAuto
                 {
                     ClickParameters parameters = (ClickParameters)o;
                 
-                    this.o = parameters.o;
-                    IHTMLElement wOb = (IHTMLElement)parameters.o;
+                    this.element = parameters.element;
+                    IHTMLElement htmlElement = (IHTMLElement)parameters.element;
 
                                    
-                    object obj = new object();
-                    obj = true;
-                    wOb.scrollIntoView(obj);
-                    myFunctions.POINT pt = new myFunctions.POINT();
-                    pt = myFunctions.LClick(parameters.o);
+                    htmlElement.scrollIntoView(true);
+                    myFunctions.POINT pt = myFunctions.GetElementCentre(parameters.element);
                     // Modal and blocking. The click happens only after the notice is dismissed.
-                    frmExceptionHandler tmp = new frmExceptionHandler("Now click will occur");
-                    tmp.ShowDialog();
+                    frmExceptionHandler notice = new frmExceptionHandler("Now click will occur");
+                    notice.ShowDialog();
                     System.Threading.Thread.Sleep(1);
                     GC.Collect();
                     GC.WaitForPendingFinalizers();
 
                     // The coordinates were read before this point, so the element is no longer
                     // needed for the mouse click.
-                    Marshal.FinalReleaseComObject(this.o);
+                    Marshal.FinalReleaseComObject(this.element);
                     myFunctions.LeftClick(pt.x, pt.y, parameters.wHandle);
                 }
                 evt.Set();
@@ -129,7 +126,7 @@ namespace WebAuto
             
             get
             {
-                return o;
+                return element;
             }
         }
 

@@ -742,16 +742,16 @@ namespace WebAuto
                 // has been handed over and this reference released.
                 evtWeb.Reset();
                 // The window handle is ignored by this constructor, so the wrapper starts empty.
-                IHTMLElement2Wrapper _tmp = new IHTMLElement2Wrapper(winHandle);
+                IHTMLElement2Wrapper wrapper = new IHTMLElement2Wrapper(winHandle);
 
-                Thread thread = new Thread(new ParameterizedThreadStart(_tmp.iClickCommon));
+                Thread thread = new Thread(new ParameterizedThreadStart(wrapper.iClickCommon));
                 ClickParameters parameters = new ClickParameters();
                 thread.IsBackground = true;
                 thread.Name = "click thread";
                 // A unique runtime wrapper over the same COM object. The click thread owns it, so
                 // releasing m_currentElement below does not invalidate it.
                 IntPtr unknown = Marshal.GetIUnknownForObject(m_currentElement);
-                parameters.o = Marshal.GetUniqueObjectForIUnknown(unknown);
+                parameters.element = Marshal.GetUniqueObjectForIUnknown(unknown);
                 Marshal.Release(unknown);
                 parameters.wHandle = winHandle;
                 thread.Start(parameters);
@@ -764,7 +764,7 @@ namespace WebAuto
                 evtWeb.Set();
                 // Waits only until the click thread has cast the element, not until the click
                 // finishes. If the cast throws, the event is never set and this call hangs.
-                _tmp.ClickedEvent.WaitOne();
+                wrapper.ClickedEvent.WaitOne();
                 logFile.WriteLine(DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss,") + "Document Loaded," +
                 ((int)elapsed.TotalSeconds).ToString() + ",seconds," + elapsed.Milliseconds.ToString() + ",(milliseconds),\"" + UrlParameter + "\"");
 
@@ -888,14 +888,14 @@ namespace WebAuto
             try
             {
                 evtWeb.Reset();
-                IHTMLElement2Wrapper _tmp = new IHTMLElement2Wrapper(winHandle);
+                IHTMLElement2Wrapper wrapper = new IHTMLElement2Wrapper(winHandle);
 
-                    Thread thread = new Thread(new ParameterizedThreadStart(_tmp.iClickBrutal));
+                    Thread thread = new Thread(new ParameterizedThreadStart(wrapper.iClickBrutal));
                     ClickParameters parameters = new ClickParameters();
                     thread.IsBackground = true;
                     thread.Name = "click thread";
                     IntPtr unknown = Marshal.GetIUnknownForObject(m_currentElement);
-                    parameters.o = Marshal.GetUniqueObjectForIUnknown(unknown);
+                    parameters.element = Marshal.GetUniqueObjectForIUnknown(unknown);
                     Marshal.Release(unknown);
                     parameters.wHandle = winHandle;
                     thread.Start(parameters);
@@ -907,7 +907,7 @@ namespace WebAuto
                     evtWeb.Set();
                     // Set only after the mouse click, and never if the thread fails, so this wait
                     // has no bound.
-                    _tmp.ClickedEvent.WaitOne();
+                    wrapper.ClickedEvent.WaitOne();
                     logFile.WriteLine(DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss,") + "Document Loaded," +
                     ((int)elapsed.TotalSeconds).ToString() + ",seconds," + elapsed.Milliseconds.ToString() + ",(milliseconds),\"" + UrlParameter + "\"");
                     startTime = DateTime.Now;
@@ -933,9 +933,7 @@ namespace WebAuto
                 myFunctions.SetIEActive(winHandle);
                 ((IHTMLElement2)m_currentElement).focus();
 
-                object obj = new object();
-                obj = true;
-                ((IHTMLElement)m_currentElement).scrollIntoView(obj);
+                ((IHTMLElement)m_currentElement).scrollIntoView(true);
                 ((IHTMLElement)m_currentElement).click();
 
                 SendKeys.SendWait(str);

@@ -180,7 +180,7 @@ namespace WebAutomation.API.Interop
         /// <summary>
         /// The screen centre of an HTML element.
         /// </summary>
-        public static POINT LClick(object element)
+        public static POINT GetElementCentre(object element)
         {
             IHTMLRect rect = ((IHTMLElement2)element).getBoundingClientRect();
             IHTMLWindow3 window = (IHTMLWindow3)((IHTMLDocument2)((IHTMLElement)element).document).parentWindow;
