@@ -33,7 +33,7 @@ namespace WebAuto
         /// GetWindow's wall-clock limit, 30 seconds by default. It is changed through
         /// GetWindow_TimeOut.
         /// </summary>
-        private TimeSpan timePattern = new TimeSpan(0, 0, 30);
+        private TimeSpan getWindowTimeOut = new TimeSpan(0, 0, 30);
         /// <summary>
         /// Each Thread.Sleep here yields for about 1 ms. Its purpose is to give up the time slice,
         /// not to measure time.
@@ -46,9 +46,9 @@ namespace WebAuto
         private string currentTestDir;
         /// <summary>
         /// GetWindow's iteration cap, 3,000,000 passes. Each pass sleeps at least three times, so
-        /// the 30-second timePattern always ends the loop first.
+        /// the 30-second getWindowTimeOut always ends the loop first.
         /// </summary>
-        private int avGetWindow_WaitTime = 3 * 1000 * 1000;
+        private int getWindowMaxPasses = 3 * 1000 * 1000;
         private DateTime startTime;
         /// <summary>
         /// Written to the error .html file on failure. Nothing shown ever assigns it, so that file
@@ -174,11 +174,11 @@ namespace WebAuto
                 {
                     Directory.CreateDirectory(currentTestDir);
                 }
-                IntPtr tprocess = System.IntPtr.Zero;
+                IntPtr processId = System.IntPtr.Zero;
                 // The process id comes back through an IntPtr out-parameter and is narrowed with
                 // ToInt32.
-                myFunctions.GetWindowThreadProcessId(hwnd, out tprocess);
-                m_IEProcess = System.Diagnostics.Process.GetProcessById(tprocess.ToInt32());
+                myFunctions.GetWindowThreadProcessId(hwnd, out processId);
+                m_IEProcess = System.Diagnostics.Process.GetProcessById(processId.ToInt32());
                 
                 Thread.Sleep(msWaitTime);
                 // WaitForInputIdle throws if the process has no message loop, and that lands in
@@ -443,9 +443,9 @@ namespace WebAuto
                 TimeSpan curFindElementTime;
                  
                 IntPtr handleReceived = System.IntPtr.Zero;
-                // The loop ends through break on success, through the timePattern exception, or
-                // after avGetWindow_WaitTime passes.
-                for (int i = 0; i <= avGetWindow_WaitTime; )
+                // The loop ends through break on success, through the getWindowTimeOut exception, or
+                // after getWindowMaxPasses passes.
+                for (int i = 0; i <= getWindowMaxPasses; )
                 {
                     handleReceived = System.IntPtr.Zero;
                     Thread.Sleep(msWaitTime);
@@ -478,9 +478,9 @@ namespace WebAuto
                     if (!handleReceived.Equals(System.IntPtr.Zero))
                     {
                         Thread.Sleep(msWaitTime);
-                        // Only windows for which checkIEFramesCOOL returns 1 are searched for the
+                        // Only windows for which CheckIEFramesComplete returns 1 are searched for the
                         // url.
-                        int result = myFunctions.checkIEFramesCOOL(0, handleReceived);
+                        int result = myFunctions.CheckIEFramesComplete(0, handleReceived);
                         if (result == 1)
                             {
                                 IntPtr iunk = myFunctions.FindIE(url, handleReceived);
@@ -494,9 +494,9 @@ namespace WebAuto
                     Thread.Sleep(msWaitTime);
                     i++;
                     curFindElementTime = DateTime.Now - timeBegin;
-                    // Throws once the wall-clock time passes timePattern. With the default values
+                    // Throws once the wall-clock time passes getWindowTimeOut. With the default values
                     // this is the normal way the loop ends when nothing is found.
-                    if ((curFindElementTime > timePattern) && (i < avGetWindow_WaitTime))
+                    if ((curFindElementTime > getWindowTimeOut) && (i < getWindowMaxPasses))
                     {
                         throw (new Exception("GetWindow function: Too many seconds wait"));
                     }
@@ -1189,11 +1189,11 @@ namespace WebAuto
         {
             get
             {
-                return timePattern;
+                return getWindowTimeOut;
             }
             set
             {
-                timePattern = value;
+                getWindowTimeOut = value;
             }
         }
     }

@@ -108,7 +108,7 @@ namespace WebAutomation.API.Interop
         /// <summary>
         /// 1 when every document in the window, frames included, has finished loading; otherwise 0.
         /// </summary>
-        public static int checkIEFramesCOOL(int level, IntPtr hwnd)
+        public static int CheckIEFramesComplete(int level, IntPtr hwnd)
         {
             List<IHTMLDocument2> documents = Documents(hwnd);
             if (documents.Count == 0)
