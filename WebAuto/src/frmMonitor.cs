@@ -54,7 +54,7 @@ namespace WebAuto
         private ToolStripContainer toolStripContainer1;
         private Panel grafik;
         private ToolStrip toolStrip1;
-        private ToolStripButton toolStripButton1;
+        private ToolStripButton btnStopLog;
         private Label yMinLabel;
         private Label yMaxLabel;
         private ToolStripLabel toolStripLabel1;
@@ -74,7 +74,7 @@ namespace WebAuto
         }
 
 
-        public frmMonitor(object pid)
+        public frmMonitor(object parameters)
         {
             try
             {
@@ -83,7 +83,7 @@ namespace WebAuto
                 btnCollect.Enabled = false;
                 ThreadFinished = false;
                 Application.ThreadExit += new EventHandler(Application_ThreadExit);
-                MonitorParameters mP = (MonitorParameters)pid;
+                MonitorParameters mP = (MonitorParameters)parameters;
                 TraceOnDemand = mP.TraceOnDemand;
                 WindowsMessage = mP.WindowsMessage;
 
@@ -242,15 +242,15 @@ namespace WebAuto
             }
         }
 
-        public static void Run(object pid)
+        public static void Run(object parameters)
         {
-            frmMonitor monitor = new frmMonitor(pid);
+            frmMonitor monitor = new frmMonitor(parameters);
             // A monitor that failed to start has closed itself already.
             if (!monitor.IsDisposed)
                 Application.Run(monitor);
         }
 
-        void button1_Click(object sender, EventArgs e)
+        void btnStopLog_Click(object sender, EventArgs e)
         {
             Finish();
             // The log is closed, so the timer must not start again nor Collect write to it.
@@ -436,7 +436,7 @@ namespace WebAuto
             this.grafik = new Panel();
             this.toolStrip1 = new ToolStrip();
             this.toolStripLabel1 = new ToolStripLabel();
-            this.toolStripButton1 = new ToolStripButton();
+            this.btnStopLog = new ToolStripButton();
             this.btnAbort = new ToolStripButton();
             this.menuOptions = new ToolStripDropDownButton();
             this.privateMemorySizeToolStripMenuItem = new ToolStripMenuItem();
@@ -509,7 +509,7 @@ namespace WebAuto
             this.toolStrip1.Dock = DockStyle.None;
             this.toolStrip1.Items.AddRange(new ToolStripItem[] {
                 this.toolStripLabel1,
-                this.toolStripButton1,
+                this.btnStopLog,
                 this.btnAbort,
                 this.menuOptions,
                 this.toolStripSeparator1,
@@ -526,15 +526,15 @@ namespace WebAuto
             this.toolStripLabel1.Size = new Size(130, 22);
             this.toolStripLabel1.Text = "PrivateMemorySize Graph";
             // 
-            // toolStripButton1
+            // btnStopLog
             // 
-            this.toolStripButton1.DisplayStyle = ToolStripItemDisplayStyle.Text;
-            this.toolStripButton1.Image = ((Image)(resources.GetObject("toolStripButton1.Image")));
-            this.toolStripButton1.ImageTransparentColor = Color.Magenta;
-            this.toolStripButton1.Name = "toolStripButton1";
-            this.toolStripButton1.Size = new Size(53, 22);
-            this.toolStripButton1.Text = "Stop Log";
-            this.toolStripButton1.Click += new EventHandler(this.button1_Click);
+            this.btnStopLog.DisplayStyle = ToolStripItemDisplayStyle.Text;
+            this.btnStopLog.Image = ((Image)(resources.GetObject("btnStopLog.Image")));
+            this.btnStopLog.ImageTransparentColor = Color.Magenta;
+            this.btnStopLog.Name = "btnStopLog";
+            this.btnStopLog.Size = new Size(53, 22);
+            this.btnStopLog.Text = "Stop Log";
+            this.btnStopLog.Click += new EventHandler(this.btnStopLog_Click);
             // 
             // btnAbort
             // 
