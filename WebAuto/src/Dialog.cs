@@ -1,5 +1,5 @@
 using System;
-using ms = WebAutomation.API.Interop.myFunctions;
+using WebAutomation.API.Interop;
 using System.Diagnostics;
 using System.Threading;
 
@@ -32,7 +32,7 @@ namespace WebAuto
             try
             {
                 // The -1 coordinates mark that no button position was found yet.
-                ms.POINT retMid = new ms.POINT();
+                myFunctions.POINT retMid = new myFunctions.POINT();
                 retMid.x = -1;
                 retMid.y = -1;
 
@@ -42,7 +42,7 @@ namespace WebAuto
                 {
                     // Each thread of the process is searched in turn; the loop stops at the first
                     // thread whose dialog handle is non-zero and whose returned x is not -1.
-                    retMid = ms.Get_Dialog(th.Id, buttonName, out winHandle);
+                    retMid = myFunctions.Get_Dialog(th.Id, buttonName, out winHandle);
                     if (!(winHandle.Equals(IntPtr.Zero)) && retMid.x!=-1)
                     {
                         break;
@@ -60,7 +60,7 @@ namespace WebAuto
 
                 // The click goes to the coordinates returned by Get_Dialog together with the
                 // dialog's window handle.
-                ms.LeftClick(retMid.x, retMid.y, winHandle);
+                myFunctions.LeftClick(retMid.x, retMid.y, winHandle);
             }
             catch (Exception e)
             {
