@@ -114,12 +114,13 @@ namespace WebAuto
                 // Paint ---------------------------------------------------------------------
                 // Compute the dimensions of the window
                 PaintInit();
-
-                WebElement.evtMonitor.Set();
             }
             catch (Exception e)
             {
                 ExceptionSub(e);
+            }
+            finally
+            {
                 // RunTest waits for this even when the monitor could not start.
                 WebElement.evtMonitor.Set();
             }
